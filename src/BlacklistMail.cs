@@ -380,7 +380,7 @@ namespace TollXpertMonitoringService
                                         objMail.Subject = sSubject;
                                         objMail.IsBodyHtml = true;
                                         objMail.Body = mailBody.ToString();
-                                        client.Port = Port;
+                                        client.Port = port;
                                         client.UseDefaultCredentials = false;
                                         client.Credentials = new NetworkCredential(sFromEmailId, sPassword);
                                         client.EnableSsl = false;

@@ -112,12 +112,14 @@ namespace TollXpertMonitoringService
                 string[] DirArray = Path.Split(ConfigHelper.Config.Seperator);
                 if (DirArray.Length != 0)
                 {
-                    string CheckPath = "";
+                    // null until the first part, so an absolute path's empty first part keeps its
+                    // leading separator.
+                    string CheckPath = null;
                     foreach (string a in DirArray)
                     {
                         try
                         {
-                            CheckPath = CheckPath.Length > 0 ? CheckPath + ConfigHelper.Config.Seperator + a : a;
+                            CheckPath = CheckPath != null ? CheckPath + ConfigHelper.Config.Seperator + a : a;
                             if (!Directory.Exists(CheckPath))
                             {
                                 Directory.CreateDirectory(CheckPath);

@@ -49,8 +49,8 @@ namespace TollXpertMonitoringService
                             if ((DateTime.Now.Subtract(mpc.InitFileProcesstime).TotalMinutes > ConfigHelper.Config.MonitorInitProcessTime))
                             {
                                 Common.WriteLog("Indentify stuck sftp during init file download, indetification status >> InitFileProcesstime : " + mpc.InitFileProcesstime.ToString("yyyy-MM-dd HH:mm:ss") + ", stuck duration : " + DateTime.Now.Subtract(mpc.InitFileProcesstime).TotalMinutes.ToString() + " min.", true, 2);
-                                bool IsOk = WindowServices.RestartService(
-                                  mpc.MonitoringDesc, mpc.ServiceCommand
+                                bool IsOk = Common.ServiceRestart(
+                                  mpc.ServiceCommand, mpc.MonitoringDesc
                                  );
                                 Common.WriteLog("Restart Services(" + mpc.MonitoringDesc + ") when Init file process stuck >> " + mpc.RestartMsg, IsOk, 2);
                                 Thread.Sleep(1000);
@@ -105,8 +105,8 @@ namespace TollXpertMonitoringService
                                     {
                                         IsProcessStuck = false;
                                         
-                                        IsProcessStuck = WindowServices.RestartService(
-                                         item.MonitoringDesc, item.ServiceCommand
+                                        IsProcessStuck = Common.ServiceRestart(
+                                         item.ServiceCommand, item.MonitoringDesc
                                         );
                                         Common.WriteLog("Restart Services(" + item.MonitoringDesc + ") >> " + item.RestartMsg, IsProcessStuck, 2);
                                         // The loop ends after the first stuck row whether or not

@@ -10,12 +10,10 @@ using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using System.IO;
 using TollXpertMonitoringService.Helper;
-using TollXpertMonitoringService.CPHelper;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using MySql.Data.MySqlClient;
 using System.Net.Mail;
-using TollXpertMonitoringService.BLHelper;
 using DocumentFormat.OpenXml;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -233,7 +231,7 @@ namespace TollXpertMonitoringService
                 {
                     // Create a single cell that spans all columns (adjust the number of columns)
                     PdfPCell cell = new PdfPCell(new Phrase("No records found",
-                                       FontFactory.GetFont("Helvetica-Bold", 12, BaseColor.RED)));
+                                       FontFactory.GetFont("Helvetica-Bold", 12, BaseColor.Red)));
 
                     cell.Colspan = 16; // total columns in your table
                     cell.HorizontalAlignment = Element.ALIGN_CENTER; // center text
@@ -253,8 +251,8 @@ namespace TollXpertMonitoringService
                         AddData(table, row["PlazaName"]);
                         AddData(table, row["NETC"]);
                         // Values above 5000 are highlighted. Exactly 5000 is not.
-                        AddData(table, etc, etc > 5000 ? BaseColor.CYAN : null);   // Blue if more than 5000
-                        AddData(table, delay, delay > 5000 ? BaseColor.PINK : null); // Pink if more than 5000
+                        AddData(table, etc, etc > 5000 ? BaseColor.Cyan : null);   // Blue if more than 5000
+                        AddData(table, delay, delay > 5000 ? BaseColor.Pink : null); // Pink if more than 5000
                         AddData(table, row["Manualcount"]);
                         AddData(table, row["ManualPer"]);
                         AddData(table, row["Cashcount"]);

@@ -8,6 +8,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using TollXpertMonitoringService.Helper;
+using TollXpertMonitoringService.Helpers;
 
 namespace TollXpertMonitoringService
 {
@@ -34,7 +35,7 @@ namespace TollXpertMonitoringService
                 // This must run first because it fills the connection string and every flag read
                 // below. It blocks in CheckDbConnection until MySQL accepts a connection.
                 SetVariableValue();
-                CommonClass.GetConfiguration();
+                BL.GetConfiguration();
                 CommonClass.SetConfiguration();
 
                 // Each feature flag is enabled by any value above 0. A missing setting reads as 0
