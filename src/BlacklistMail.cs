@@ -26,8 +26,8 @@ namespace TollXpertMonitoringService
         static Thread AutomaticUsersInactive;
         /// <summary>
         /// Set to true by BlacklistMonitoring once threadTime falls before today. It is cleared
-        /// after a successful send by messagealert and also by messageSLAalert. Both of those stamp
-        /// threadTime as well, so any send marks the day as done for the blacklist thread.
+        /// after a successful send by messagealert, which also stamps threadTime, so that send
+        /// marks the day as done for the blacklist thread.
         /// </summary>
         static bool threadflag = false;
 
@@ -842,10 +842,6 @@ namespace TollXpertMonitoringService
                             File.Delete(FilePath);
                             File.Delete(filePath);
                             Directory.Delete(tempDir, true);
-                            // This clears the same flag and date stamp that BlacklistMonitoring
-                            // relies on.
-                            threadflag = false;
-                            threadTime = DateTime.Now.Date;
                         }
                     }
                 }
@@ -1166,7 +1162,7 @@ namespace TollXpertMonitoringService
                     ProjectID = Convert.ToInt32(dr["ProjectID"]);
                     try
                     {
-                        DataSet ds = getSLAReport("TimeDifference_Between_TrxnCompleteTime&TrxnSyncTime", PlazaID, ProjectID);
+                        DataSet ds = getSLAReport("`TimeDifference_Between_TrxnCompleteTime&TrxnSyncTime`", PlazaID, ProjectID);
                         if (ds != null && ds.Tables.Count > 0)
                         {
                             DataTable dtMain = ds.Tables[0];
