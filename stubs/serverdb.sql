@@ -88,7 +88,7 @@ CREATE PROCEDURE USP_Reporting_AVC_LanewiseAccuracy_NH2(IN PlazaID INT, IN Proje
   IN ToDate DATETIME, IN LaneDirection INT, IN Shift INT, IN Tollable INT, IN Validate INT, IN ProjectTypeID INT, IN GroupWise INT)
 BEGIN
   SELECT t.LaneName, DATE_FORMAT(DATE(t.TxnDateTime), '%d-%m-%Y') AS OperationDay,
-    CAST(ROUND(100 * SUM(IF(GroupWise = 2, t.TCSubClass = t.AVCSubClass, t.TCClass = t.AVCClass)) / COUNT(*), 2) AS DECIMAL(5,2)) AS Accuracy
+    CAST(ROUND(100 * SUM(IFNULL(IF(GroupWise = 2, t.TCSubClass = t.AVCSubClass, t.TCClass = t.AVCClass), 0)) / COUNT(*), 2) AS DECIMAL(5,2)) AS Accuracy
   FROM lanetransactions t
   WHERE t.PlazaID = PlazaID AND DATE(t.TxnDateTime) BETWEEN DATE(FromDate) AND DATE(ToDate)
   GROUP BY t.LaneName, DATE(t.TxnDateTime) ORDER BY DATE(t.TxnDateTime), t.LaneName;
