@@ -177,8 +177,7 @@ namespace MonitoringService.Tests
         {
             ConfigHelper.Config.SLASummaryPercent = "95";
             using var smtp = Mail.Server(6);
-            foreach (int seconds in new[] { 10, 20, 40, 70, 100, 200 }) Db.Txn("L1", seconds);
-            Db.Exec("UPDATE lanetransactions SET TxnSyncTime = TxnDateTime");
+            for (int i = 0; i < 6; i++) Db.Txn("L1", 10);
             Assert.Equal("", BlacklistMail.ETCSLAReport());
 
             Db.Exec("DELETE FROM lanetransactions");
