@@ -45,7 +45,7 @@ namespace MonitoringService.Tests
             Db.Exec("INSERT INTO plazaemailconfig VALUES (4, 4, 'Plaza One', 'localhost', 25, 'monitor@plaza.test', '', 'ops@plaza.test', 'Start check', '', 1)");
             string[] args = { "--Drive=" + Root + "/", "--MISTime=0", "--IsBlackListMail=0", "--IsMonitorSftp=0", "--IsManualDtl=0",
                 "--IsDiskSpacesMail=0", "--SLA=0", "--SyncDelay=0", "--IsTollPlazaPerformance=0",
-                "--ImageVideoPath=" + Root + "/ImageVideo/", "--DbBackupPath=" + Root + "/DbBackup/", "--RunBackupAt=" + DateTime.Now.Hour };
+                "--ImageVideoPath=" + Root + "/ImageVideo/", "--DbBackupPath=" + Root + "/DbBackup/", "--RunBackupAt=" + DateTime.Now.Hour, "--ServerDb:Connection=" + Db.Connection };
             Host = Program.CreateHostBuilder(args).Build();
             Host.StartAsync().Wait();
             Wait.Until(() => Log.Text().Contains("Monitoring Service Successfully Load"), 60);
@@ -57,7 +57,9 @@ namespace MonitoringService.Tests
 
     public static class Db
     {
-        static readonly string ConString = string.Format(new ConfigurationBuilder().AddJsonFile("appsettings.json").Build()["ServerDb:Connection"], "<DB_USER>", "<DB_PASSWORD>");
+        /// <summary>The shipped connection, pointed at the tests' own database.</summary>
+        public static readonly string Connection = new ConfigurationBuilder().AddJsonFile("appsettings.json").Build()["ServerDb:Connection"].Replace("=plazadb;", "=plazatestdb;");
+        static readonly string ConString = string.Format(Connection, "<DB_USER>", "<DB_PASSWORD>");
 
         public static object Scalar(string sql, params object[] values)
         {
