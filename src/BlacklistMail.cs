@@ -837,7 +837,7 @@ namespace TollXpertMonitoringService
                             client.Send(objMail);
                             objMail.Dispose();
                             client.Dispose();
-                            Common.WriteLog("Send Mail to " + sToEmailId + " MailType=6", true, 1);
+                            Common.WriteLog("Send Mail to " + sToEmailId + " MailType=" + mailType, true, 1);
                             Thread.Sleep(millisecondsTimeout: (int)TimeSpan.FromSeconds(10).TotalMilliseconds);
                             File.Delete(FilePath);
                             File.Delete(filePath);

@@ -212,6 +212,7 @@ namespace MonitoringService.Tests
             DateTime done = DateTime.Now.Date.AddDays(-1).AddHours(10);
             Assert.Contains($"<tr><td>L1</td><td>{done}</td><td>{done.AddMinutes(20)}</td></tr>", table);
             Assert.DoesNotContain("L2", table);
+            Wait.Until(() => Log.Text().Contains("MailType=7"));
         }
 
         [Fact]
