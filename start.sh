@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the service with its stand-ins: the server database (MariaDB), the SMTP server
-# (aiosmtpd on localhost:2525, STARTTLS offered) and the manual audit API (localhost:5080).
+# (aiosmtpd on localhost:2525, STARTTLS required) and the manual audit API (localhost:5080).
 set -euo pipefail
 cd "$(dirname "$0")"
 bash stubs/db.sh
@@ -19,7 +19,7 @@ if ! cmp -s stubs/tls/localhost.crt /usr/local/share/ca-certificates/monitoring-
 fi
 mkdir -p stubs/logs
 /usr/bin/python3 -m aiosmtpd -n -l localhost:2525 --tlscert stubs/tls/localhost.crt --tlskey stubs/tls/localhost.key \
-  --no-requiretls -c aiosmtpd.handlers.Mailbox stubs/mail > stubs/logs/smtp.log 2>&1 &
+  -c aiosmtpd.handlers.Mailbox stubs/mail > stubs/logs/smtp.log 2>&1 &
 dotnet run --project stubs/AuditApi -- http://localhost:5080/ > stubs/logs/auditapi.log 2>&1 &
 trap 'kill $(jobs -p) 2>/dev/null' EXIT
 

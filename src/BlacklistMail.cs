@@ -367,8 +367,8 @@ namespace TollXpertMonitoringService
                                     if (mailBody.Length > 0 && rcount > 0)
                                     {
                                         string SendTo = "";
-                                        MailMessage objMail = new MailMessage();
-                                        SmtpClient client = new SmtpClient(sServerName);
+                                        using MailMessage objMail = new MailMessage();
+                                        using SmtpClient client = new SmtpClient(sServerName);
                                         // The subject is also used as the sender's display name.
                                         objMail.From = new MailAddress(sFromEmailId, sSubject);
                                         string[] MailID = sToEmailId.Split(';');
@@ -383,7 +383,7 @@ namespace TollXpertMonitoringService
                                         client.Port = port;
                                         client.UseDefaultCredentials = false;
                                         client.Credentials = new NetworkCredential(sFromEmailId, sPassword);
-                                        client.EnableSsl = false;
+                                        client.EnableSsl = true;
                                         client.Send(objMail);
                                         objMail.Dispose();
                                         client.Dispose();
@@ -723,8 +723,8 @@ namespace TollXpertMonitoringService
                         // the target file already exists, so the zip is deleted after each send.
                         System.IO.Compression.ZipFile.CreateFromDirectory(tempDir, compressedFilePath);
                         string MailIDName = "";
-                        MailMessage objMail = new MailMessage();
-                        SmtpClient client = new SmtpClient(sServerName);
+                        using MailMessage objMail = new MailMessage();
+                        using SmtpClient client = new SmtpClient(sServerName);
 
                         objMail.From = new MailAddress(sFromEmailId);
                         string[] MailID = sToEmailId.Split(';');
@@ -745,7 +745,7 @@ namespace TollXpertMonitoringService
                         client.Port = port;
                         client.UseDefaultCredentials = false;
                         client.Credentials = new NetworkCredential(sFromEmailId, sPassword);
-                        client.EnableSsl = false;
+                        client.EnableSsl = true;
                         client.Send(objMail);
                         objMail.Dispose();
                         client.Dispose();
@@ -811,8 +811,8 @@ namespace TollXpertMonitoringService
                             string zipExcelFilePath = Path.Combine(tempDir, Path.GetFileName(FilePath));
                             File.Copy(FilePath, zipExcelFilePath, true);
                             System.IO.Compression.ZipFile.CreateFromDirectory(tempDir, filePath);
-                            MailMessage objMail = new MailMessage();
-                            SmtpClient client = new SmtpClient(sServerName);
+                            using MailMessage objMail = new MailMessage();
+                            using SmtpClient client = new SmtpClient(sServerName);
                             objMail.From = new MailAddress(sFromEmailId);
 
                             string[] MailID = sToEmailId.Split(';');
@@ -833,7 +833,7 @@ namespace TollXpertMonitoringService
                             client.Port = port;
                             client.UseDefaultCredentials = false;
                             client.Credentials = new NetworkCredential(sFromEmailId, sPassword);
-                            client.EnableSsl = false;
+                            client.EnableSsl = true;
                             client.Send(objMail);
                             objMail.Dispose();
                             client.Dispose();

@@ -1,4 +1,5 @@
 using System;
+using System.Buffers;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
@@ -6,13 +7,17 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using MimeKit;
 using MySql.Data.MySqlClient;
-using netDumbster.smtp;
+using SmtpServer;
+using SmtpServer.Protocol;
+using SmtpServer.Storage;
 using TollXpertMonitoringService;
 using TollXpertMonitoringService.Helper;
 using TollXpertMonitoringService.Helpers;
@@ -129,22 +134,65 @@ namespace MonitoringService.Tests
         }
     }
 
+    /// <summary>
+    /// An SMTP server on localhost that offers STARTTLS with a certificate the tests trust and,
+    /// like a server that requires TLS, refuses a sender on a plain connection.
+    /// </summary>
+    public class TlsSmtpServer : IDisposable
+    {
+        static readonly X509Certificate2 Certificate = new CertificateRequest("CN=localhost", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        public readonly int Port = Wait.FreePort();
+        readonly List<MimeMessage> received = new List<MimeMessage>();
+        readonly SmtpServer.SmtpServer server;
+
+        static TlsSmtpServer()
+        {
+#pragma warning disable SYSLIB0014
+            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => cert.GetCertHashString() == Certificate.GetCertHashString();
+#pragma warning restore SYSLIB0014
+        }
+
+        public TlsSmtpServer()
+        {
+            var services = new SmtpServer.ComponentModel.ServiceProvider();
+            services.Add(new Store(received));
+            services.Add(new DelegatingMailboxFilter((context, from) => context.Pipe.IsSecure));
+            server = new SmtpServer.SmtpServer(new SmtpServerOptionsBuilder().ServerName("localhost").Endpoint(e => e.Port(Port).Certificate(Certificate)).Build(), services);
+            server.StartAsync(CancellationToken.None);
+        }
+
+        public List<MimeMessage> ReceivedEmail { get { lock (received) return received.ToList(); } }
+        public int ReceivedEmailCount => ReceivedEmail.Count;
+
+        public void Dispose() => server.Shutdown();
+
+        class Store(List<MimeMessage> received) : MessageStore
+        {
+            public override Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
+            {
+                lock (received) received.Add(MimeMessage.Load(new MemoryStream(buffer.ToArray())));
+                return Task.FromResult(SmtpResponse.Ok);
+            }
+        }
+    }
+
     public static class Mail
     {
         /// <summary>An SMTP server of the test's, with a mail settings row per MailType pointing at it, loaded as the service loads them.</summary>
-        public static SimpleSmtpServer Server(params int[] mailTypes)
+        public static TlsSmtpServer Server(params int[] mailTypes)
         {
-            var server = SimpleSmtpServer.Start(Wait.FreePort());
+            var server = new TlsSmtpServer();
             foreach (int type in mailTypes)
                 Db.Exec("INSERT INTO plazaemailconfig VALUES (@p0, @p0, 'Plaza One', 'localhost', @p1, 'monitor@plaza.test', '', 'ops@plaza.test;audit@plaza.test', @p2, 'Dear Team;Report attached', 1)",
-                    type, server.Configuration.Port, "Report " + type);
+                    type, server.Port, "Report " + type);
             CommonClass.SetConfiguration();
             return server;
         }
 
         /// <summary>The one mail received with the subject of the given MailType's row.</summary>
-        public static MimeMessage Message(SimpleSmtpServer server, int mailType) =>
-            server.ReceivedEmail.Select(m => MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(m.Data)))).Single(m => m.Subject == "Report " + mailType);
+        public static MimeMessage Message(TlsSmtpServer server, int mailType) =>
+            server.ReceivedEmail.Single(m => m.Subject == "Report " + mailType);
 
         /// <summary>The one attachment's name, and each zip entry's name with its text.</summary>
         public static (string Name, Dictionary<string, string> Entries) Zip(MimeMessage message)
