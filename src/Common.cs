@@ -77,7 +77,7 @@ namespace TollXpertMonitoringService
                 if (!File.Exists(LogFilePath))
                 {
 
-                    using (fs = File.Create(LogFilePath))
+                    using (fs = new FileStream(LogFilePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
                     {
 
                     }
@@ -157,7 +157,7 @@ namespace TollXpertMonitoringService
                     UseShellExecute = false,
                     CreateNoWindow = true,
                 };
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = processStartInfo
                 };
@@ -166,8 +166,8 @@ namespace TollXpertMonitoringService
                 // cannot block on a full pipe.
                 string result = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                WriteLog(ServiceName + " restart successfully.", true, 1);
-                IsOk = true;
+                IsOk = process.ExitCode == 0;
+                WriteLog(ServiceName + (IsOk ? " restart successfully." : " restart failed, exit code " + process.ExitCode + "."), IsOk, 1);
             }
             catch (Exception ex)
             {

@@ -207,7 +207,7 @@ namespace TollXpertMonitoringService
                                             }
                                         }
                                     }
-                                    catch (Exception) { Common.WriteLog("Failed to delete zip files of dated " + date, false, 0); break; }
+                                    catch (Exception) { Common.WriteLog("Failed to delete zip files of dated " + date, false, 0); continue; }
                                 }
                             }
                         }

@@ -128,6 +128,14 @@ namespace MonitoringService.Tests
             string within = Path.Combine(ServiceFixture.Root, "within-" + Guid.NewGuid().ToString("N"));
             string stuck = Path.Combine(ServiceFixture.Root, "stuck-" + Guid.NewGuid().ToString("N"));
             ConfigHelper.Config.IsMonitorSftp = 1;
+            // A restart command that exits non-zero is a failed restart: the flags stay set.
+            Db.Exec("INSERT INTO sftpmonitorconfig (MonitoringID, issftpprocess, sftpprocesstime, ProcessTimeInMinute, MonitoringDesc, ServiceCommand) VALUES (3, 1, NOW() - INTERVAL 20 MINUTE, 15, 'sftp-c', 'exit 3')");
+            MonitorSFTP.StartSftpMonitoring();
+            Wait.Until(() => Log.Text("SftpMonitoring/").Contains("Restart Services(sftp-c)"));
+            Assert.Contains("sftp-c restart failed, exit code 3., Status=Failed", Log.Text("OperationalStatus/"));
+            Assert.Equal(1, Convert.ToInt32(Db.Scalar("SELECT issftpprocess FROM sftpmonitorconfig")));
+
+            Db.Exec("DELETE FROM sftpmonitorconfig");
             Db.Exec("INSERT INTO sftpmonitorconfig (MonitoringID, issftconnect, sftconnecttime, ProcessTimeInMinute, MonitoringDesc, ServiceCommand) VALUES (1, 1, NOW() - INTERVAL 5 MINUTE, 15, 'sftp-a', @p0)", "touch " + within);
             Db.Exec("INSERT INTO sftpmonitorconfig (MonitoringID, issftpprocess, sftpprocesstime, ProcessTimeInMinute, MonitoringDesc, ServiceCommand) VALUES (2, 1, NOW() - INTERVAL 20 MINUTE, 15, 'sftp-b', @p0)", "touch " + stuck);
 
