@@ -302,9 +302,10 @@ namespace TollXpertMonitoringService
                 string[] msgtimearr = msgtime.Split(':');
                 try
                 {
-                    if (Convert.ToInt32(msgtimearr[0]).Equals(DateTime.Now.Hour))
+                    DateTime alertTime = DateTime.Today.AddHours(Convert.ToInt32(msgtimearr[0])).AddMinutes(Convert.ToInt32(msgtimearr[1]) + 5);
+                    if (alertTime.Hour.Equals(DateTime.Now.Hour))
                     {
-                        if ((Convert.ToInt32(msgtimearr[1]) + 5).Equals(DateTime.Now.Minute))
+                        if (alertTime.Minute.Equals(DateTime.Now.Minute))
                         {
                             // Columns are read by position: 0 device type, 1 available %, 2
                             // threshold %, 3 plaza name, 4 available GB, 5 total GB.
@@ -601,6 +602,7 @@ namespace TollXpertMonitoringService
                         {
                             decimal TotalAccper;
                             TotalAccper = 0;
+                            TotalAccuracypercentage = 0;
                             int TotalAccuracyCount = 0;
                             rowCount = rowCount + 1;
                             DataRow row = dtTMZ.Rows.Add();
@@ -636,7 +638,6 @@ namespace TollXpertMonitoringService
                 catch (Exception ex)
                 {
                     Common.WriteLog("Error AVC Accuracy.." + ex.Message, false, 1);
-                    AVCAlert();
                 }
             }
             return dtTMZ;
@@ -763,13 +764,14 @@ namespace TollXpertMonitoringService
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                File.Delete(filePath);
-                File.Delete(avcfilePath);
-                File.Delete(DBfilePath);
-                File.Delete(compressedFilePath);
-                Directory.Delete(tempDir, true);
+                Common.WriteLog("messagealert() Error :- " + ex.Message, false, 1);
+                if (File.Exists(filePath)) File.Delete(filePath);
+                if (File.Exists(avcfilePath)) File.Delete(avcfilePath);
+                if (File.Exists(DBfilePath)) File.Delete(DBfilePath);
+                if (File.Exists(compressedFilePath)) File.Delete(compressedFilePath);
+                if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true);
             }
         }
 
@@ -920,11 +922,14 @@ namespace TollXpertMonitoringService
                         Common.WriteLog("No Record Found InsertOrUpdateAuditTransaction() AuditTransactiondtl Count:" + dtAudit.Rows.Count.ToString(), true, 3);
                     }
                     int MUTime = ConfigHelper.Config.MUTime;
-                    Thread.Sleep(TimeSpan.FromMinutes(ConfigHelper.Config.MUTime));
                 }
                 catch (Exception ex)
                 {
                     Common.WriteLog("Insert Or Update Manual Audit Transaction failled.." + ex.Message, false, 3);
+                }
+                finally
+                {
+                    Thread.Sleep(TimeSpan.FromMinutes(ConfigHelper.Config.MUTime));
                 }
             }
         }

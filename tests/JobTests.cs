@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using TollXpertMonitoringService;
@@ -100,6 +101,24 @@ namespace MonitoringService.Tests
             var row = Assert.Single(sheet.AsEnumerable());
             Assert.Equal(new[] { "PlazaName", "Date", "TotalAccuracy", "L1", "L2", "L3" }, sheet.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new object[] { "Plaza One", DateTime.Now.AddDays(-1).ToString("dd-MM-yyyy"), "85.00", "90.00%", "0.00%", "80.00%" }, row.ItemArray);
+
+            // A procedure that returns Accuracy as a double fails the pivot on every try: the
+            // error is logged once and the call returns.
+            string sql = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/serverdb.sql"));
+            string procedure = Regex.Match(sql, @"CREATE PROCEDURE USP_Reporting_AVC_LanewiseAccuracy_NH2.*?END(?= //)", RegexOptions.Singleline).Value;
+            int errors = Regex.Matches(Log.Text(), "Error AVC Accuracy").Count;
+            try
+            {
+                Db.Exec("DROP PROCEDURE USP_Reporting_AVC_LanewiseAccuracy_NH2");
+                Db.Exec(procedure.Replace("AS DECIMAL(5,2)", "AS DOUBLE"));
+                BlacklistMail.AVCAlert();
+                Assert.Equal(errors + 1, Regex.Matches(Log.Text(), "Error AVC Accuracy").Count);
+            }
+            finally
+            {
+                Db.Exec("DROP PROCEDURE USP_Reporting_AVC_LanewiseAccuracy_NH2");
+                Db.Exec(procedure);
+            }
         }
 
         [Fact]
