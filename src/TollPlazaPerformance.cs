@@ -163,7 +163,7 @@ namespace TollXpertMonitoringService
                 Paragraph title = new Paragraph("Toll Plaza Performance Report", titleFont);
                 title.Alignment = Element.ALIGN_CENTER;
 
-                Paragraph subTitle = new Paragraph("SYSTEM_INTEGRATOR | M/s Rallelor | Period: 16-01-2026 to 22-01-2026", subTitleFont);
+                Paragraph subTitle = new Paragraph(string.Format("SYSTEM_INTEGRATOR | M/s Rallelor | Period: {0:dd-MM-yyyy} to {1:dd-MM-yyyy}", SendmailFromdatetime, SendmailTodatetime), subTitleFont);
                 subTitle.Alignment = Element.ALIGN_CENTER;
 
                 titleCell.AddElement(title);
@@ -321,9 +321,9 @@ namespace TollXpertMonitoringService
         }
         /// <summary>
         /// Writes an HTML table with an .xls extension, which Excel opens as a sheet, then mails
-        /// it. Any failure is only logged, so the caller cannot tell whether a mail went out.
+        /// it. Any failure is logged, and true is returned only when the mail went out.
         /// </summary>
-        private static void GenerateTPPCRExcel(DataTable dt)
+        private static bool GenerateTPPCRExcel(DataTable dt)
         {
             try
             {
@@ -466,8 +466,8 @@ namespace TollXpertMonitoringService
                             int etc = Convert.ToInt32(row["ETCCount"]);
                             int delay = Convert.ToInt32(row["DelayPostingTxn"]);
 
-                            string cls = "";
-                            string haserror = "";
+                            string cls = etc > 5000 ? "blue" : "";
+                            string haserror = delay > 5000 ? "pink" : "";
 
                             sw.Write($@"
                             <tr>
@@ -493,19 +493,20 @@ namespace TollXpertMonitoringService
 
                     sw.Write("</table></body></html>");
                 }
-                SendMailWithAttachment(excelPath);
+                return SendMailWithAttachment(excelPath);
             }
             catch (Exception ex)
             {
                 Common.WriteLog(
                     "Failed to send Toll Plaza Performance Excel Report Due to  exception: " + ex.Message, false, 3);
+                return false;
             }
         }
         /// <summary>
         /// Mails the report using the active mail settings row with EmailConfigID 8. Only the first
-        /// matching row is used. Every failure is logged and swallowed.
+        /// matching row is used. Every failure is logged and swallowed, and returns false.
         /// </summary>
-        static void SendMailWithAttachment(string filePath)
+        static bool SendMailWithAttachment(string filePath)
         {
             try
             {
@@ -514,7 +515,7 @@ namespace TollXpertMonitoringService
                 if (dtconfig == null || dtconfig.Rows.Count == 0)
                 {
                     Common.WriteLog("No active email configuration found for send Toll Plaza Performance Report.",false,3);
-                    return;
+                    return false;
                 }
                 DataRow row = dtconfig.Rows[0];
 
@@ -571,7 +572,7 @@ namespace TollXpertMonitoringService
                             smtp.Send(mail);
 
                             Common.WriteLog("Toll Plaza Performance Report Email sent successfully. To"+toEmail, true, 3);
-                          
+                            return true;
                         }
                         catch (Exception ex)
                         {
@@ -586,11 +587,12 @@ namespace TollXpertMonitoringService
             {
                 Common.WriteLog("faild to  send Toll Plaza Performance Report.", false, 3);
             }
+            return false;
         }
         /// <summary>
         /// Sends one seven-day report when the stored period start (parameter 113) is at least 7
-        /// days old and the clock matches BLTime. It then moves the stored start forward to the
-        /// period end. Returns the fetched rows, or an empty table when nothing ran.
+        /// days old and the clock matches BLTime. Once it is mailed, the stored start moves forward
+        /// to the period end. Returns the fetched rows, or an empty table when nothing ran.
         /// </summary>
         public static DataTable GePlazaPerfoemanceData()
         {
@@ -653,12 +655,12 @@ namespace TollXpertMonitoringService
                             {
                                 Common.WriteLog($"Data found. Total Records: {ds.Tables[0].Rows.Count}. Generating TollPlaza Performance report proc:(USP_Reporting_Toll_Plaza_PerformanceReport)", true, 3);
                                 dt = ds.Tables[0];
-                                GenerateTPPCRExcel(dt);
-                                // Runs whether or not the mail went out, because the report and
-                                // mail methods swallow their own errors. If several weeks are
-                                // overdue, each pass in the same minute advances one week, so
-                                // backlog reports go out one after another.
-                                TollXpertMonitoringService.Helper.BL.ExecuteIUQuery($"update mgeneralparameters set DefaultValue='{SendmailTodatetime.Value:yyyy-MM-dd}' where  GeneralParameterID = 113;", 2);
+                                // Runs only once the mail went out, so a failed send leaves the
+                                // week due. If several weeks are overdue, each pass in the same
+                                // minute advances one week, so backlog reports go out one after
+                                // another.
+                                if (GenerateTPPCRExcel(dt))
+                                    TollXpertMonitoringService.Helper.BL.ExecuteIUQuery($"update mgeneralparameters set DefaultValue='{SendmailTodatetime.Value:yyyy-MM-dd}' where  GeneralParameterID = 113;", 2);
                             }
 
                             else

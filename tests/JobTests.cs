@@ -264,12 +264,21 @@ namespace MonitoringService.Tests
             Wait.BLTimeMinutesAgo(0);
             Assert.Empty(TollPlazaPerformance.GePlazaPerfoemanceData().Rows);
 
+            // A week whose mail doesn't go out stays due.
             string start = DateTime.Now.AddDays(-7).ToString("yyyy-MM-dd");
             Db.Exec("UPDATE mgeneralparameters SET DefaultValue = @p0", start);
+            Db.Exec("INSERT INTO plazaemailconfig VALUES (8, 8, 'Plaza One', 'localhost', @p0, 'monitor@plaza.test', '', 'ops@plaza.test', 'Report 8', '', 1)", Wait.FreePort());
+            TollPlazaPerformance.GePlazaPerfoemanceData();
+            Assert.Equal(start, Db.Scalar("SELECT DefaultValue FROM mgeneralparameters"));
+
+            Db.Exec("DELETE FROM plazaemailconfig");
+            using var smtp = Mail.Server(8);
+            Db.Exec("UPDATE plazaemailconfig SET ToMail = 'ops@plaza.test'");
             var rows = TollPlazaPerformance.GePlazaPerfoemanceData();
 
             Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), Db.Scalar("SELECT DefaultValue FROM mgeneralparameters"));
             Assert.Single(rows.Rows);
+            Assert.StartsWith("TollPlazaPerformanceReport_", ((MimeKit.MimePart)Mail.Message(smtp, 8).Attachments.Single()).FileName);
             string sheet = File.ReadAllText(Directory.GetFiles(reports, "TollPlazaPerformanceReport_*.xls").Single());
             Assert.Contains("Period: " + DateTime.Now.AddDays(-7).ToString("dd-MM-yyyy") + " to " + DateTime.Now.ToString("dd-MM-yyyy"), sheet);
             Assert.Matches(@"<td>Plaza One</td>\s*<td>NETC0001</td>\s*<td class=''>2</td>\s*<td class=''>1</td>\s*<td>0</td>\s*<td>0.00</td>\s*<td>1</td>", sheet);
