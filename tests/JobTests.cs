@@ -267,13 +267,12 @@ namespace MonitoringService.Tests
             // A week whose mail doesn't go out stays due.
             string start = DateTime.Now.AddDays(-7).ToString("yyyy-MM-dd");
             Db.Exec("UPDATE mgeneralparameters SET DefaultValue = @p0", start);
-            Db.Exec("INSERT INTO plazaemailconfig VALUES (8, 8, 'Plaza One', 'localhost', @p0, 'monitor@plaza.test', '', 'ops@plaza.test', 'Report 8', '', 1)", Wait.FreePort());
+            using var smtp = Mail.Server(8);
+            Db.Exec("UPDATE plazaemailconfig SET ToMail = 'ops@plaza.test', PortNumber = @p0", Wait.FreePort());
             TollPlazaPerformance.GePlazaPerfoemanceData();
             Assert.Equal(start, Db.Scalar("SELECT DefaultValue FROM mgeneralparameters"));
 
-            Db.Exec("DELETE FROM plazaemailconfig");
-            using var smtp = Mail.Server(8);
-            Db.Exec("UPDATE plazaemailconfig SET ToMail = 'ops@plaza.test'");
+            Db.Exec("UPDATE plazaemailconfig SET PortNumber = @p0", smtp.Port);
             var rows = TollPlazaPerformance.GePlazaPerfoemanceData();
 
             Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), Db.Scalar("SELECT DefaultValue FROM mgeneralparameters"));
