@@ -74,15 +74,15 @@ namespace TollXpertMonitoringService
             {
 
 
-                // 1️⃣ Create folder
+                // Create folder
                 string basePath = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).Parent.Parent.Parent.FullName;
                 string folderPath = Path.Combine(basePath, "TempReports");
 
 
 
                 // Logo file path
-                string leftLogoPath = Path.Combine(basePath, "Logos", "SOLRIVIO_Logo.png");
-                string rightLogoPath = Path.Combine(basePath, "Logos", "Rallelor_logo.png");
+                string leftLogoPath = Path.Combine(basePath, "Logos", "Rallelor_logo.png");
+                string rightLogoPath = Path.Combine(basePath, "Logos", "SOLRIVIO_Logo.png");
 
 
 
@@ -113,33 +113,33 @@ namespace TollXpertMonitoringService
                     Directory.CreateDirectory(folderPath);
                 }
 
-                // 2️⃣ File Name with Date & Time
+                // File Name with Date & Time
                 string fileNameDateTime = DateTime.Now.ToString("yyyyMMdd_HHmmss");
                 string pdfPath = Path.Combine(folderPath,
                                  $"TollPlazaPerformanceReport_{fileNameDateTime}.pdf");
 
-                // 3️⃣ PDF Document Create
+                // PDF Document Create
                 Document document = new Document(PageSize.A4.Rotate(), 20, 20, 20, 20);
                 // Closing the document at the end also finishes the file on disk. It must happen
                 // before the file is attached.
                 PdfWriter.GetInstance(document, new FileStream(pdfPath, FileMode.Create));
                 document.Open();
 
-                // 4️⃣ Header Title
+                // Header Title
                 // Fonts
                 Font titleFont = FontFactory.GetFont("Helvetica-Bold", 16);
                 Font subTitleFont = FontFactory.GetFont("Helvetica-Bold", 10);
 
-                // 2️⃣ Create table for logos + title
+                // Create table for logos + title
                 PdfPTable headerTable = new PdfPTable(3);
                 headerTable.WidthPercentage = 100;
                 float[] headerWidths = new float[] { 10f, 80f, 10f }; // Left logo, Center title, Right logo
                 headerTable.SetWidths(headerWidths);
 
                 // Left Logo
-                if (File.Exists(rightLogoPath))
+                if (File.Exists(leftLogoPath))
                 {
-                    Image leftLogo = Image.GetInstance(rightLogoPath);
+                    Image leftLogo = Image.GetInstance(leftLogoPath);
                     leftLogo.ScaleToFit(50f, 50f); // adjust logo size as needed
                     PdfPCell leftCell = new PdfPCell(leftLogo);
                     leftCell.Border = 0;
@@ -171,9 +171,9 @@ namespace TollXpertMonitoringService
                 headerTable.AddCell(titleCell);
 
                 // Right Logo
-                if (File.Exists(leftLogoPath))
+                if (File.Exists(rightLogoPath))
                 {
-                    Image rightLogo = Image.GetInstance(leftLogoPath);
+                    Image rightLogo = Image.GetInstance(rightLogoPath);
                     rightLogo.ScaleToFit(50f, 50f);
                     PdfPCell rightCell = new PdfPCell(rightLogo);
                     rightCell.Border = 0;
@@ -190,7 +190,7 @@ namespace TollXpertMonitoringService
                 document.Add(headerTable);
                 document.Add(new Paragraph("\n"));
 
-                // 5️⃣ Create Table
+                // Create Table
 
 
                 PdfPTable table = new PdfPTable(16);
@@ -328,7 +328,6 @@ namespace TollXpertMonitoringService
             try
             {
 
-                // ✅ SAFE PATH (NO hardcoding)
                 string basePath = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory)
                                            .Parent.Parent.Parent.FullName;
 
@@ -355,14 +354,12 @@ namespace TollXpertMonitoringService
                 string excelPath = Path.Combine(folderPath,
                     $"TollPlazaPerformanceReport_{fileNameDateTime}.xls");
 
-               var finalTable = dt;
-
                 //   ------------- -Logo paths( lef and Right ) ---------------
                 // Left logo
                 string leftLogoPath = Path.Combine(basePath, "Logos", "Rallelor_logo.png");
                 // Right logo
                 string rightLogoPath = Path.Combine(basePath, "Logos", "SOLRIVIOLogo.png");
-                // ✅ Convert paths to URI (IMPORTANT for Excel)
+                // Convert paths to URI for Excel
 
 
                 string leftLogoUri = "file:///" + leftLogoPath.Replace("\\", "/");
@@ -372,7 +369,7 @@ namespace TollXpertMonitoringService
 
 
 
-                // ✅ Generate HTML based Excel (.xls)
+                // Generate HTML based Excel (.xls)
                 string fromD = "";
                 // Safe check & null handling
                 if (SendmailFromdatetime.HasValue && SendmailTodatetime.HasValue)
@@ -453,7 +450,7 @@ namespace TollXpertMonitoringService
 
                     // A table with no rows still produces a report, with one row spanning all 16
                     // columns.
-                    if (finalTable == null || finalTable.Rows.Count == 0)
+                    if (dt == null || dt.Rows.Count == 0)
                     {
                         sw.Write("<tr><td colspan='16'>No record found</td></tr>");
                     }
@@ -596,7 +593,7 @@ namespace TollXpertMonitoringService
         /// </summary>
         public static DataTable GePlazaPerfoemanceData()
         {
-            string getconfigtime = TollXpertMonitoringService.Helper.ConfigHelper.Config.BLTime;
+            string getconfigtime = ConfigHelper.Config.BLTime;
             // BLTime must be "H:mm" or longer, in 24-hour form, for example "09:30". This Split
             // runs outside the try, so a null BLTime throws to the caller.
             string[] times = getconfigtime.Split(':');
@@ -605,7 +602,7 @@ namespace TollXpertMonitoringService
             try
             {
                 Dictionary<string, string> parameters = new Dictionary<string, string>();
-                DataTable dtdefult = TollXpertMonitoringService.Helper.BL.GetDataTableByQuery("SELECT DefaultValue FROM mgeneralparameters WHERE GeneralParameterID = 113 AND Active = 1;", 0);
+                DataTable dtdefult = BL.GetDataTableByQuery("SELECT DefaultValue FROM mgeneralparameters WHERE GeneralParameterID = 113 AND Active = 1;", 0);
                 // Safety check
                 if (dtdefult == null || dtdefult.Rows.Count == 0)
                 {
@@ -647,7 +644,7 @@ namespace TollXpertMonitoringService
                     {
                         if (Convert.ToInt32(times[1]).Equals(DateTime.Now.Minute))
                         {
-                            DataSet ds = TollXpertMonitoringService.Helper.BL.GetDataTableByProcedure(parameters, "USP_Reporting_Toll_Plaza_PerformanceReport", 1);
+                            DataSet ds = BL.GetDataTableByProcedure(parameters, "USP_Reporting_Toll_Plaza_PerformanceReport", 1);
 
                             // This checks for a result table, not rows. An empty result still
                             // sends a "No record found" report and advances the period.
@@ -660,7 +657,7 @@ namespace TollXpertMonitoringService
                                 // minute advances one week, so backlog reports go out one after
                                 // another.
                                 if (GenerateTPPCRExcel(dt))
-                                    TollXpertMonitoringService.Helper.BL.ExecuteIUQuery($"update mgeneralparameters set DefaultValue='{SendmailTodatetime.Value:yyyy-MM-dd}' where  GeneralParameterID = 113;", 2);
+                                    BL.ExecuteIUQuery($"update mgeneralparameters set DefaultValue='{SendmailTodatetime.Value:yyyy-MM-dd}' where  GeneralParameterID = 113;", 2);
                             }
 
                             else
