@@ -192,7 +192,7 @@ namespace TollXpertMonitoringService
             {
                 try
                 {
-                    DataTable dtAutoUser = getBlackliststatus(1, "USP_Automatic_User_DeActivation_Process");
+                    getBlackliststatus(1, "USP_Automatic_User_DeActivation_Process");
                 }
                 catch (Exception)
                 {
@@ -481,11 +481,9 @@ namespace TollXpertMonitoringService
             int result = 0;
             try
             {
-                result = 0;
-                DataTable dt = new DataTable();
                 // The JSON round-trip builds a separate table, so the caller's table is not
                 // altered.
-                dt = (DataTable)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(table1), (typeof(DataTable)));
+                DataTable dt = JsonConvert.DeserializeObject<DataTable>(JsonConvert.SerializeObject(table1));
 
                 using (SpreadsheetDocument document = SpreadsheetDocument.Create(destination, SpreadsheetDocumentType.Workbook))
                 {
@@ -618,8 +616,8 @@ namespace TollXpertMonitoringService
                                 // "92.5%".
                                 row[laneRow.Field<string>("LaneName")] = laneRow.Field<decimal>("Accuracy").ToString() + "%";
 
-                                TotalAccper = TotalAccper + Convert.ToDecimal(laneRow.Field<decimal>("Accuracy"));
-                                if (Convert.ToDecimal(laneRow.Field<decimal>("Accuracy")) > 0)
+                                TotalAccper = TotalAccper + laneRow.Field<decimal>("Accuracy");
+                                if (laneRow.Field<decimal>("Accuracy") > 0)
                                 {
                                     TotalAccuracyCount = TotalAccuracyCount + 1;
                                 }
@@ -751,7 +749,7 @@ namespace TollXpertMonitoringService
                         objMail.Dispose();
                         client.Dispose();
                         Common.WriteLog("Send Mail to " + MailIDName + " MailType=4", true, 1);
-                        Thread.Sleep(millisecondsTimeout: (int)TimeSpan.FromSeconds(10).TotalMilliseconds);
+                        Thread.Sleep(TimeSpan.FromSeconds(10));
                         File.Delete(filePath);
                         File.Delete(avcfilePath);
                         File.Delete(DBfilePath);
@@ -840,7 +838,7 @@ namespace TollXpertMonitoringService
                             objMail.Dispose();
                             client.Dispose();
                             Common.WriteLog("Send Mail to " + sToEmailId + " MailType=" + mailType, true, 1);
-                            Thread.Sleep(millisecondsTimeout: (int)TimeSpan.FromSeconds(10).TotalMilliseconds);
+                            Thread.Sleep(TimeSpan.FromSeconds(10));
                             File.Delete(FilePath);
                             File.Delete(filePath);
                             Directory.Delete(tempDir, true);
@@ -921,7 +919,6 @@ namespace TollXpertMonitoringService
                     {
                         Common.WriteLog("No Record Found InsertOrUpdateAuditTransaction() AuditTransactiondtl Count:" + dtAudit.Rows.Count.ToString(), true, 3);
                     }
-                    int MUTime = ConfigHelper.Config.MUTime;
                 }
                 catch (Exception ex)
                 {
@@ -943,7 +940,7 @@ namespace TollXpertMonitoringService
             try
             {
                 // The API receives the day as text in dd-MM-yyyy form, with no time part.
-                string TDateTime = Convert.ToDateTime(TdateTime).ToString("dd-MM-yyyy");
+                string TDateTime = TdateTime.ToString("dd-MM-yyyy");
                 string apiPath = ConfigHelper.Config.ManulAuditValidatePath + "api/InsertUpdateAuditTransaction";
                 AuditTransaction transaction = new AuditTransaction
                 {
@@ -959,7 +956,7 @@ namespace TollXpertMonitoringService
                 Common.WriteLog("InsertUpdateAuditTransaction" + (results), true, 3);
                 if (isvalid)
                 {
-                    result = Convert.ToInt32(results); ;
+                    result = Convert.ToInt32(results);
                 }
                 else
                     result = 0;
@@ -1030,7 +1027,6 @@ namespace TollXpertMonitoringService
                     {
                         DataSet ds = getSLAReport("USP_Reporting_ETCSLAReport", PlazaID, ProjectID);
                         double SlaAdherencePercent = Convert.ToDouble(ds.Tables[2].Rows[0]["%"]);
-                        string SlaAdherencePercentconfig = ConfigHelper.Config.SLASummaryPercent;
                         double SlaAdherencePercentval = Convert.ToDouble(ConfigHelper.Config.SLASummaryPercent);
                         if (SlaAdherencePercent >= SlaAdherencePercentval)
                         {
