@@ -132,9 +132,8 @@ namespace TollXpertMonitoringService
                     }
                 }
             }
-            catch (System.Exception exp)
+            catch (System.Exception)
             {
-                string ex = exp.Message;
             }
         }
         #endregion
@@ -146,13 +145,12 @@ namespace TollXpertMonitoringService
             bool IsOk = false;
             try
             {
-                string output = ServiceCommand;
                 WriteLog("Going to execute this command - " + ServiceCommand, true, 1);
 
                 var processStartInfo = new ProcessStartInfo
                 {
-                    FileName = $"/bin/bash",
-                    Arguments = $"-c \"{output}\"",
+                    FileName = "/bin/bash",
+                    Arguments = $"-c \"{ServiceCommand}\"",
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
                     CreateNoWindow = true,

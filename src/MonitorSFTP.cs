@@ -103,16 +103,14 @@ namespace TollXpertMonitoringService
                                     }
                                     if (IsProcessStuck)
                                     {
-                                        IsProcessStuck = false;
-                                        
-                                        IsProcessStuck = Common.ServiceRestart(
+                                        bool IsOk = Common.ServiceRestart(
                                          item.ServiceCommand, item.MonitoringDesc
                                         );
-                                        Common.WriteLog("Restart Services(" + item.MonitoringDesc + ") >> " + item.RestartMsg, IsProcessStuck, 2);
+                                        Common.WriteLog("Restart Services(" + item.MonitoringDesc + ") >> " + item.RestartMsg, IsOk, 2);
                                         // The loop ends after the first stuck row whether or not
                                         // the restart worked, so at most one service is restarted
                                         // per cycle.
-                                        if (!IsProcessStuck)
+                                        if (!IsOk)
                                         {
                                             break;
                                         }

@@ -85,8 +85,8 @@ namespace TollXpertMonitoringService
             }
             // The zip thread starts only when ImageVideoPath is set. It sits outside the try, so a
             // failed startup block does not stop it.
-            var IsImageFolderTrue = ConfigHelper.Config.Configuration.GetSection("ImageVideoPath").Value;
-            if (!string.IsNullOrEmpty(IsImageFolderTrue))
+            var imgFolder = ConfigHelper.Config.Configuration.GetSection("ImageVideoPath").Value;
+            if (!string.IsNullOrEmpty(imgFolder))
             {
                 Thread zipImg = new Thread(new ThreadStart(ZipingImageVideo));
                 // Background, so its endless loop does not keep the process alive at shutdown.
@@ -141,8 +141,7 @@ namespace TollXpertMonitoringService
                 {
                     try
                     {
-                        var date1 = DateTime.Now;
-                        int CurHour = date1.Hour;
+                        int CurHour = DateTime.Now.Hour;
                         // The window spans two clock hours: RunBackupAt = 22 runs from 22:00 to
                         // 23:59. With 23 it is only 23:00-23:59, since the hour never reaches 24.
                         // At one pass per 20 minutes that gives up to six passes.
@@ -173,17 +172,16 @@ namespace TollXpertMonitoringService
                                     }
                                 }
 
-                                var date2 = DateTime.Now.AddDays(-1);
-                                dir = date2.ToString("yyyy-MM-dd");
-                                string deletedate = imgFolder + dir;//Directory path
-                                file = deletedate + ".zi";//Zip file path
-                                if (Directory.Exists(deletedate))//Check directory exist or not
+                                dir = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
+                                string dirPath = imgFolder + dir;//Directory path
+                                file = dirPath + ".zi";//Zip file path
+                                if (Directory.Exists(dirPath))//Check directory exist or not
                                 {
                                     // CreateFromDirectory throws if the target file already
                                     // exists, hence this check.
                                     if (!File.Exists(file))//If not exist then create to ziping the directory
                                     {
-                                        ZipFile.CreateFromDirectory(deletedate, file);//Create zip file
+                                        ZipFile.CreateFromDirectory(dirPath, file);//Create zip file
                                         date = (DateTime.Now.AddDays(-1)).ToString("yyyy-MM-dd");
                                         Common.WriteLog("Zipped the image/video file(s) of dated " + date + " successfully", true, 0);
                                     }
