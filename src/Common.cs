@@ -73,18 +73,8 @@ namespace TollXpertMonitoringService
                 // writes "14.txt".
                 string LogFilePath = LogDir + ConfigHelper.Config.Seperator + DateTime.Now.Hour.ToString() + ".txt";
 
-                FileStream fs = null;
-                if (!File.Exists(LogFilePath))
-                {
-
-                    using (fs = new FileStream(LogFilePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
-                    {
-
-                    }
-                    fs.Close();
-                }
-                // FileShare.ReadWrite lets the monitoring thread and other callers open the same
-                // hour file at the same time.
+                // FileMode.Append creates a missing hour file, and FileShare.ReadWrite lets the
+                // monitoring thread and other callers open the same hour file at the same time.
                 using (FileStream fileStream = new FileStream(LogFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                 {
                     StreamWriter sw = new StreamWriter(fileStream);
